@@ -272,4 +272,14 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Models
             public Guid? SOPId { get; set; }
         }
     }
+
+    namespace Enums
+    {
+        /// <summary>
+        /// 参数下发的方式
+        /// </summary>
+        public enum FormulaParameterDistributeType
+        {
+        }
+    }
 }
