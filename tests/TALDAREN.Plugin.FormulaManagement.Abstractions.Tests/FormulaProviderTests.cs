@@ -153,17 +153,17 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Tests
             var formulaId = (await _provider.GetFormulaAsync(ProductA))!.Id;
             Assert.False((await _provider.IsUsing(new[] { formulaId })).Item1);
             await CreateCurrentVersionAsync("V1");
-            var route = new GeFormulaApplysRequest { WorkSectionIds = new List<Guid> { Welding, Cutting } };
+            var applysRequest = new GeFormulaApplysRequest { WorkSectionIds = new List<Guid> { Welding, Cutting } };
 
             await _provider.ApplyFormulaAsync(ProductA, new List<Guid> { Guid.NewGuid() });
-            Assert.Empty(await _provider.GetFormulaApplysAsync(route));
+            Assert.Empty(await _provider.GetFormulaApplysAsync(applysRequest));
             await _provider.ApplyFormulaAsync(ProductA, Welding);
-            var apply = (await _provider.GetFormulaApplysAsync(route)).Single();
+            var apply = (await _provider.GetFormulaApplysAsync(applysRequest)).Single();
             Assert.Equal(("焊接", "铝板配方", "V1", "铝板"), (apply.WorkSectionName, apply.FormulaName, apply.FormulaVersionName, apply.ProductName));
 
             await CreateCurrentVersionAsync("V2");
             await _provider.ApplyFormulaAsync(ProductA, CancellationToken.None);
-            var applys = await _provider.GetFormulaApplysAsync(route);
+            var applys = await _provider.GetFormulaApplysAsync(applysRequest);
             Assert.Equal(new[] { "V2", "V2" }, applys.Select(e => e.FormulaVersionName));
             Assert.True((await _provider.GetByAsync(formulaId))!.IsApplied);
             Assert.Equal((true, "铝板配方", "焊接"), await _provider.IsUsing(new[] { formulaId }));
