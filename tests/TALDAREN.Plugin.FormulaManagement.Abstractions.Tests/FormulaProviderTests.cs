@@ -30,7 +30,7 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Tests
             Assert.Same(hostProvider, hosted.GetRequiredService<IFormulaProvider>());
         }
 
-        private static readonly Guid ProductA = Guid.NewGuid(), ProductB = Guid.NewGuid(), Welding = Guid.NewGuid(), Cutting = Guid.NewGuid();
+        private static readonly Guid ProductA = Guid.NewGuid(), ProductB = Guid.NewGuid(), Welding = Guid.NewGuid(), Cutting = Guid.NewGuid(), WeldingSegment = Guid.NewGuid();
 
         private readonly IFormulaProvider _provider = new ServiceCollection().TryAddFormulaManagement(options =>
         {
@@ -40,7 +40,7 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Tests
                 Formula2Products = new List<Formula2ProductModel> { new Formula2ProductModel { ProductId = ProductA, ProductName = "铝板" } },
                 Formula2WorkSections = new List<Formula2WorkSectionModel>
                 {
-                    new Formula2WorkSectionModel { Id = Guid.NewGuid(), WorkSectionId = Welding, WorkSectionName = "焊接", Sort = 2 },
+                    new Formula2WorkSectionModel { Id = Guid.NewGuid(), WorkSectionId = Welding, WorkSectionName = "焊接", Sort = 2, ProductionLineSegmentId = WeldingSegment, ProductionLineSegmentName = "焊接段" },
                     new Formula2WorkSectionModel { Id = Guid.NewGuid(), WorkSectionId = Cutting, WorkSectionName = "切割", Sort = 1 },
                 },
             });
@@ -157,6 +157,8 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Tests
 
             await _provider.ApplyFormulaAsync(ProductA, new List<Guid> { Guid.NewGuid() });
             Assert.Empty(await _provider.GetFormulaApplysAsync(applysRequest));
+            await _provider.ApplyFormulaAsync(ProductA, new List<Guid> { WeldingSegment });
+            Assert.Equal("焊接段", (await _provider.GetFormulaApplysAsync(applysRequest)).Single().ProductionLineSegmentName);
             await _provider.ApplyFormulaAsync(ProductA, Welding);
             var apply = (await _provider.GetFormulaApplysAsync(applysRequest)).Single();
             Assert.Equal(("焊接", "铝板配方", "V1", "铝板"), (apply.WorkSectionName, apply.FormulaName, apply.FormulaVersionName, apply.ProductName));

@@ -285,6 +285,8 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Implements
             return formula.Formula2WorkSections.OrderBy(e => e.Sort).Select(e => new Models.WorkSectionWeakModel
             {
                 Id = e.WorkSectionId,
+                ProductionLineSegmentId = e.ProductionLineSegmentId,
+                ProductionLineSegmentName = e.ProductionLineSegmentName,
                 Code = e.WorkSectionCode,
                 Name = e.WorkSectionName,
                 Formula2ProcessParameterModels = formulaVersion?.FormulaVersion2ProcessParameters?

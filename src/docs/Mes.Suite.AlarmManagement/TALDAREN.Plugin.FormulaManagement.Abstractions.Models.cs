@@ -173,6 +173,13 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Models
             public Guid WorkSectionId { get; set; }
 
             /// <summary>
+            /// 工序所在的产线段
+            /// </summary>
+            public Guid? ProductionLineSegmentId { get; set; }
+
+            public string? ProductionLineSegmentName { get; set; }
+
+            /// <summary>
             /// 工序编号
             /// </summary>
             /// <returns></returns>
