@@ -252,7 +252,7 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions.Models
             {
                 var model = this.MemberwiseClone() as FormulaModel;
                 model!.Formula2Products = Formula2Products?.Select(e => e.Clone()!).ToList();
-                model!.Formula2WorkSections = Formula2WorkSections?.Select(e => e.Clone()!).ToList();
+                model.Formula2WorkSections = Formula2WorkSections?.Select(e => e.Clone()!).ToList();
                 return model;
             }
         }

@@ -36,11 +36,11 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions
         /// <summary>
         /// 配方管理
         /// </summary>
-        public const string GroupName = Prefix + $".FormulaManagement";
+        public const string GroupName = Prefix + ".FormulaManagement";
         /// <summary>
         /// 配方管理
         /// </summary>
-        public const string Enable = GroupName + $".Enable";
+        public const string Enable = GroupName + ".Enable";
     }
 
     public class TALDARENPluginFormulaManagementOptions
@@ -217,8 +217,6 @@ namespace TALDAREN.Plugin.FormulaManagement.Abstractions
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
         public Task<List<Models.FormulaApply.FormulaApplyModel>> GetFormulaApplysAsync(Models.Formulas.GeFormulaApplysRequest request, CancellationToken cancellationToken = default)
-
-
         {
             return Task.FromResult(new List<Models.FormulaApply.FormulaApplyModel>());
         }
